@@ -31,6 +31,30 @@ namespace FullDicomConverter.Android {
 			// aapt resource value: 0x7f030003
 			public const int slide_out_right = 2130968579;
 			
+			// aapt resource value: 0x7f030004
+			public const int close_main = 2130903044;
+			
+			// aapt resource value: 0x7f030005
+			public const int close_next = 2130903045;
+			
+			// aapt resource value: 0x7f030006
+			public const int open_main = 2130903046;
+			
+			// aapt resource value: 0x7f030007
+			public const int open_next = 2130903047;
+			
+			// aapt resource value: 0x7f030008
+			public const int slide_in = 2130903048;
+			
+			// aapt resource value: 0x7f030009
+			public const int slide_no_fade = 2130903049;
+			
+			// aapt resource value: 0x7f03000a
+			public const int slide_out = 2130903050;
+			
+			// aapt resource value: 0x7f03000b
+			public const int slide_to_right = 2130903051;
+			
 			static Animation() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 			}
@@ -199,6 +223,114 @@ namespace FullDicomConverter.Android {
 			// aapt resource value: 0x7f08000f
 			public const int search_edit = 2131296271;
 			
+			// aapt resource value: 0x7f080023
+			public const int CustomPatientBirthdateEditText = 2131230755;
+			
+			// aapt resource value: 0x7f080024
+			public const int CustomPatientGenderEditText = 2131230756;
+			
+			// aapt resource value: 0x7f080025
+			public const int CustomPatientIdEditText = 2131230757;
+			
+			// aapt resource value: 0x7f080026
+			public const int CustomPatientNameEditText = 2131230758;
+			
+			// aapt resource value: 0x7f080027
+			public const int CustomPatientOkButton = 2131230759;
+			
+			// aapt resource value: 0x7f080028
+			public const int SelectImagesGridView = 2131230760;
+			
+			// aapt resource value: 0x7f080029
+			public const int SelectImagesMenuCapture = 2131230761;
+			
+			// aapt resource value: 0x7f08002a
+			public const int SelectImagesMenuImport = 2131230762;
+			
+			// aapt resource value: 0x7f08002b
+			public const int SelectImagesMenuOkButton = 2131230763;
+			
+			// aapt resource value: 0x7f08002c
+			public const int ThumbImage = 2131230764;
+			
+			// aapt resource value: 0x7f08002d
+			public const int ThumbProgress = 2131230765;
+			
+			// aapt resource value: 0x7f08002e
+			public const int accessionNumberEditText = 2131230766;
+			
+			// aapt resource value: 0x7f08002f
+			public const int action_pacs_1 = 2131230767;
+			
+			// aapt resource value: 0x7f080030
+			public const int action_pacs_2 = 2131230768;
+			
+			// aapt resource value: 0x7f080031
+			public const int action_ris_1 = 2131230769;
+			
+			// aapt resource value: 0x7f080032
+			public const int action_ris_2 = 2131230770;
+			
+			// aapt resource value: 0x7f080033
+			public const int action_settings = 2131230771;
+			
+			// aapt resource value: 0x7f080034
+			public const int commentsEditText = 2131230772;
+			
+			// aapt resource value: 0x7f080035
+			public const int descriptionEditText = 2131230773;
+			
+			// aapt resource value: 0x7f080036
+			public const int dicomizeButton = 2131230774;
+			
+			// aapt resource value: 0x7f080037
+			public const int idEditText = 2131230775;
+			
+			// aapt resource value: 0x7f080038
+			public const int line_one = 2131230776;
+			
+			// aapt resource value: 0x7f080039
+			public const int line_three = 2131230777;
+			
+			// aapt resource value: 0x7f08003a
+			public const int line_two = 2131230778;
+			
+			// aapt resource value: 0x7f08003b
+			public const int patient_list = 2131230779;
+			
+			// aapt resource value: 0x7f08003c
+			public const int search_edittext = 2131230780;
+			
+			// aapt resource value: 0x7f08003d
+			public const int settings_pacs_address1 = 2131230781;
+			
+			// aapt resource value: 0x7f08003e
+			public const int settings_pacs_address2 = 2131230782;
+			
+			// aapt resource value: 0x7f08003f
+			public const int settings_pacs_aet1 = 2131230783;
+			
+			// aapt resource value: 0x7f080040
+			public const int settings_pacs_aet2 = 2131230784;
+			
+			// aapt resource value: 0x7f080041
+			public const int settings_pacs_cancel = 2131230785;
+			
+			// aapt resource value: 0x7f080042
+			public const int settings_pacs_port1 = 2131230786;
+			
+			// aapt resource value: 0x7f080043
+			public const int settings_pacs_port2 = 2131230787;
+			
+			// aapt resource value: 0x7f080044
+			public const int settings_pacs_save = 2131230788;
+			
+			// aapt resource value: 0x7f080045
+			public const int settings_terms_close = 2131230789;
+			
+			// aapt resource value: 0x7f080046
+			public const int terms_and_conditions = 2131230790;
+			
 			static Id() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 			}
@@ -230,6 +362,30 @@ namespace FullDicomConverter.Android {
 			// aapt resource value: 0x7f040006
 			public const int splash_activity = 2130903046;
 			
+			// aapt resource value: 0x7f040007
+			public const int CustomPatientLayout = 2130968583;
+			
+			// aapt resource value: 0x7f040008
+			public const int Dicomize = 2130968584;
+			
+			// aapt resource value: 0x7f040009
+			public const int Main = 2130968585;
+			
+			// aapt resource value: 0x7f04000a
+			public const int NetworkSettingsDialog = 2130968586;
+			
+			// aapt resource value: 0x7f04000b
+			public const int RecentDataListItem = 2130968587;
+			
+			// aapt resource value: 0x7f04000c
+			public const int SelectImagesLayout = 2130968588;
+			
+			// aapt resource value: 0x7f04000d
+			public const int TermsAndConditionsDialog = 2130968589;
+			
+			// aapt resource value: 0x7f04000e
+			public const int ThumbLayout = 2130968590;
+			
 			static Layout() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 			}
@@ -251,6 +407,18 @@ namespace FullDicomConverter.Android {
 			
 			// aapt resource value: 0x7f070003
 			public const int select_images_activity_actions = 2131230723;
+			
+			// aapt resource value: 0x7f070004
+			public const int CustomPatientMenu = 2131165188;
+			
+			// aapt resource value: 0x7f070005
+			public const int SelectImagesMenu = 2131165189;
+			
+			// aapt resource value: 0x7f070006
+			public const int home_actionbar_menu = 2131165190;
+			
+			// aapt resource value: 0x7f070007
+			public const int main = 2131165191;
 			
 			static Menu() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
@@ -436,6 +604,12 @@ namespace FullDicomConverter.Android {
 			// aapt resource value: 0x7f060007
 			public const int settings = 2131099655;
 			
+			// aapt resource value: 0x7f06003a
+			public const int app_dicomize_custom_patient_birthdate = 2131099706;
+			
+			// aapt resource value: 0x7f06003b
+			public const int app_name = 2131099707;
+			
 			static String() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 			}
@@ -451,6 +625,9 @@ namespace FullDicomConverter.Android {
 			
 			// aapt resource value: 0x7f090001
 			public const int small_progress_indicator = 2131165185;
+			
+			// aapt resource value: 0x7f090002
+			public const int SettingsDialog = 2131296258;
 			
 			static Style() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();

@@ -4,7 +4,6 @@ using Android.OS;
 using Android.Preferences;
 using Android.Views;
 using Android.Widget;
-using AlertCenter;
 using System;
 using System.Net.Sockets;
 using Xamarin.Dicom;
