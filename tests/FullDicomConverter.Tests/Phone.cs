@@ -26,7 +26,7 @@ namespace FullDicomConverter.Tests
                 process.StandardInput.Close();
                 var output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                return ("\n" + output).Split("\n> ").Select(s => s.Substring(s.IndexOf('\n') + 1)).ToArray();
+                return ("\n" + output).Split("\n> ").Select(s => s.Substring(s.IndexOf('\n') + 1).TrimEnd('\n') + "\n").ToArray();
             }
         }
 
