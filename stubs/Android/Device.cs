@@ -384,7 +384,7 @@ namespace Android
         private static string State(View view)
         {
             var state = view is TextView ? ((TextView)view).Text
-                : view is ImageView ? (((ImageView)view).Bitmap == null ? "no image" : ((ImageView)view).Bitmap.Width + "x" + ((ImageView)view).Bitmap.Height + " image")
+                : view is ImageView ? (((ImageView)view).Bitmap == null ? "no image" : ((ImageView)view).ShownSize() + " image")
                 : view is AdapterView ? ((AdapterView)view).Rows.Count + " rows"
                 : view.Visibility.ToString().ToLowerInvariant();
             return NameOf("Id", view.Id) + ": " + state + (view.Enabled ? string.Empty : " (disabled)");

@@ -85,6 +85,20 @@ namespace Android.Widget
         {
             Bitmap = bm;
         }
+
+        /// <summary>The size that the bitmap shows at: scaled down into the view's maxWidth and maxHeight (dp at density 1),
+        /// as adjustViewBounds does.</summary>
+        internal string ShownSize()
+        {
+            var scale = Math.Min(1, Math.Min(Limit("maxWidth") / Bitmap.Width, Limit("maxHeight") / Bitmap.Height));
+            return Math.Round(Bitmap.Width * scale) + "x" + Math.Round(Bitmap.Height * scale);
+        }
+
+        private double Limit(string name)
+        {
+            var value = (string)Element.Attribute(Device.AndroidXml + name);
+            return value == null ? double.MaxValue : double.Parse(value.Replace("dp", string.Empty));
+        }
     }
 
     public class ProgressBar : View
