@@ -17,13 +17,12 @@ namespace FullDicomConverter.Tests
             using (var bitmap = new SKBitmap(width, height))
             using (var stream = File.Create(path))
             {
-                for (var y = 0; y < height; y++)
+                var pixels = new SKColor[width * height];
+                for (var i = 0; i < pixels.Length; i++)
                 {
-                    for (var x = 0; x < width; x++)
-                    {
-                        bitmap.SetPixel(x, y, Color(x, y));
-                    }
+                    pixels[i] = Color(i % width, i / width);
                 }
+                bitmap.Pixels = pixels;
                 bitmap.Encode(stream, path.EndsWith(".png") ? SKEncodedImageFormat.Png : SKEncodedImageFormat.Jpeg, 90);
             }
             return path;
