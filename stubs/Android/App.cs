@@ -90,8 +90,6 @@ namespace Android.App
 
         public ActionBar ActionBar { get; private set; }
 
-        public Intent Intent { get; internal set; }
-
         public Application Application
         {
             get { return Device.Application; }

@@ -129,7 +129,6 @@ namespace Android
                 Activities.RemoveRange(index, Activities.Count - index);
             }
             var activity = (Activity)Activator.CreateInstance(intent.Component);
-            activity.Intent = intent;
             activity.ActionBar.Title = Text(intent.Component.GetCustomAttribute<ActivityAttribute>().Label);
             Activities.Add(activity);
             activity.Create();

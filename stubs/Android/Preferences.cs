@@ -96,7 +96,7 @@ namespace Android.Preferences
 
         internal bool CallChangeListener(object newValue)
         {
-            var args = new PreferenceChangeEventArgs(true, this, newValue);
+            var args = new PreferenceChangeEventArgs(true, newValue);
             if (PreferenceChange != null)
             {
                 PreferenceChange(this, args);
@@ -108,37 +108,25 @@ namespace Android.Preferences
         {
             if (PreferenceClick != null)
             {
-                PreferenceClick(this, new PreferenceClickEventArgs(true, this));
+                PreferenceClick(this, new PreferenceClickEventArgs());
             }
         }
 
         public class PreferenceChangeEventArgs : EventArgs
         {
-            public PreferenceChangeEventArgs(bool handled, Preference preference, object newValue)
+            public PreferenceChangeEventArgs(bool handled, object newValue)
             {
                 Handled = handled;
-                Preference = preference;
                 NewValue = newValue;
             }
 
             public bool Handled { get; set; }
-
-            public Preference Preference { get; private set; }
 
             public object NewValue { get; private set; }
         }
 
         public class PreferenceClickEventArgs : EventArgs
         {
-            public PreferenceClickEventArgs(bool handled, Preference preference)
-            {
-                Handled = handled;
-                Preference = preference;
-            }
-
-            public bool Handled { get; set; }
-
-            public Preference Preference { get; private set; }
         }
     }
 

@@ -22,9 +22,7 @@ namespace Android.Runtime
 {
     public enum JniHandleOwnership
     {
-        DoNotTransfer = 0,
-        TransferLocalRef = 1,
-        TransferGlobalRef = 2
+        DoNotTransfer = 0
     }
 
     public static class ResourceIdManager
@@ -137,8 +135,7 @@ namespace Android.Text
 {
     public enum InputTypes
     {
-        Null = 0,
-        ClassText = 1
+        Null = 0
     }
 }
 

@@ -10,7 +10,6 @@ namespace Android.Views
     public enum ViewStates
     {
         Visible = 0,
-        Invisible = 4,
         Gone = 8
     }
 
@@ -20,11 +19,8 @@ namespace Android.Views
 
         public View(Context context)
         {
-            Context = context;
             Enabled = true;
         }
-
-        public Context Context { get; private set; }
 
         public int Id { get; set; }
 
@@ -189,8 +185,7 @@ namespace Android.Views
 
     public enum KeyEventActions
     {
-        Down = 0,
-        Up = 1
+        Down = 0
     }
 
     public enum Keycode
@@ -217,7 +212,6 @@ namespace Android.Views.InputMethods
     public enum ImeAction
     {
         Unspecified = 0,
-        Search = 3,
-        Done = 6
+        Search = 3
     }
 }

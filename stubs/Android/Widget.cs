@@ -19,13 +19,11 @@ namespace Android.Widget
 
         public string Text { get; set; }
 
-        internal int MaxLines { get; private set; }
-
         public event EventHandler<EditorActionEventArgs> EditorAction;
 
+        /// <summary>The device's screen shows whole texts on one line.</summary>
         public void SetMaxLines(int maxLines)
         {
-            MaxLines = maxLines;
         }
 
         /// <summary>The keyboard's action: the view's imeOptions action, or the Enter key.</summary>

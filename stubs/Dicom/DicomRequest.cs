@@ -3,9 +3,7 @@ namespace Dicom.Network
 {
     public enum DicomPriority
     {
-        Medium = 0x0000,
-        High = 0x0001,
-        Low = 0x0002
+        Medium = 0x0000
     }
 
     public abstract class DicomRequest

@@ -11,7 +11,6 @@ namespace Dicom
         public static readonly DicomTag AffectedSOPClassUID = new DicomTag(0x0000, 0x0002, "UI");
         public static readonly DicomTag CommandField = new DicomTag(0x0000, 0x0100, "US");
         public static readonly DicomTag MessageID = new DicomTag(0x0000, 0x0110, "US");
-        public static readonly DicomTag MessageIDBeingRespondedTo = new DicomTag(0x0000, 0x0120, "US");
         public static readonly DicomTag Priority = new DicomTag(0x0000, 0x0700, "US");
         public static readonly DicomTag CommandDataSetType = new DicomTag(0x0000, 0x0800, "US");
         public static readonly DicomTag Status = new DicomTag(0x0000, 0x0900, "US");
