@@ -32,28 +32,28 @@ namespace FullDicomConverter.Android {
 			public const int slide_out_right = 2130968579;
 			
 			// aapt resource value: 0x7f030004
-			public const int close_main = 2130903044;
+			public const int close_main = 2130968580;
 			
 			// aapt resource value: 0x7f030005
-			public const int close_next = 2130903045;
+			public const int close_next = 2130968581;
 			
 			// aapt resource value: 0x7f030006
-			public const int open_main = 2130903046;
+			public const int open_main = 2130968582;
 			
 			// aapt resource value: 0x7f030007
-			public const int open_next = 2130903047;
+			public const int open_next = 2130968583;
 			
 			// aapt resource value: 0x7f030008
-			public const int slide_in = 2130903048;
+			public const int slide_in = 2130968584;
 			
 			// aapt resource value: 0x7f030009
-			public const int slide_no_fade = 2130903049;
+			public const int slide_no_fade = 2130968585;
 			
 			// aapt resource value: 0x7f03000a
-			public const int slide_out = 2130903050;
+			public const int slide_out = 2130968586;
 			
 			// aapt resource value: 0x7f03000b
-			public const int slide_to_right = 2130903051;
+			public const int slide_to_right = 2130968587;
 			
 			static Animation() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
@@ -224,112 +224,112 @@ namespace FullDicomConverter.Android {
 			public const int search_edit = 2131296271;
 			
 			// aapt resource value: 0x7f080023
-			public const int CustomPatientBirthdateEditText = 2131230755;
+			public const int CustomPatientBirthdateEditText = 2131296291;
 			
 			// aapt resource value: 0x7f080024
-			public const int CustomPatientGenderEditText = 2131230756;
+			public const int CustomPatientGenderEditText = 2131296292;
 			
 			// aapt resource value: 0x7f080025
-			public const int CustomPatientIdEditText = 2131230757;
+			public const int CustomPatientIdEditText = 2131296293;
 			
 			// aapt resource value: 0x7f080026
-			public const int CustomPatientNameEditText = 2131230758;
+			public const int CustomPatientNameEditText = 2131296294;
 			
 			// aapt resource value: 0x7f080027
-			public const int CustomPatientOkButton = 2131230759;
+			public const int CustomPatientOkButton = 2131296295;
 			
 			// aapt resource value: 0x7f080028
-			public const int SelectImagesGridView = 2131230760;
+			public const int SelectImagesGridView = 2131296296;
 			
 			// aapt resource value: 0x7f080029
-			public const int SelectImagesMenuCapture = 2131230761;
+			public const int SelectImagesMenuCapture = 2131296297;
 			
 			// aapt resource value: 0x7f08002a
-			public const int SelectImagesMenuImport = 2131230762;
+			public const int SelectImagesMenuImport = 2131296298;
 			
 			// aapt resource value: 0x7f08002b
-			public const int SelectImagesMenuOkButton = 2131230763;
+			public const int SelectImagesMenuOkButton = 2131296299;
 			
 			// aapt resource value: 0x7f08002c
-			public const int ThumbImage = 2131230764;
+			public const int ThumbImage = 2131296300;
 			
 			// aapt resource value: 0x7f08002d
-			public const int ThumbProgress = 2131230765;
+			public const int ThumbProgress = 2131296301;
 			
 			// aapt resource value: 0x7f08002e
-			public const int accessionNumberEditText = 2131230766;
+			public const int accessionNumberEditText = 2131296302;
 			
 			// aapt resource value: 0x7f08002f
-			public const int action_pacs_1 = 2131230767;
+			public const int action_pacs_1 = 2131296303;
 			
 			// aapt resource value: 0x7f080030
-			public const int action_pacs_2 = 2131230768;
+			public const int action_pacs_2 = 2131296304;
 			
 			// aapt resource value: 0x7f080031
-			public const int action_ris_1 = 2131230769;
+			public const int action_ris_1 = 2131296305;
 			
 			// aapt resource value: 0x7f080032
-			public const int action_ris_2 = 2131230770;
+			public const int action_ris_2 = 2131296306;
 			
 			// aapt resource value: 0x7f080033
-			public const int action_settings = 2131230771;
+			public const int action_settings = 2131296307;
 			
 			// aapt resource value: 0x7f080034
-			public const int commentsEditText = 2131230772;
+			public const int commentsEditText = 2131296308;
 			
 			// aapt resource value: 0x7f080035
-			public const int descriptionEditText = 2131230773;
+			public const int descriptionEditText = 2131296309;
 			
 			// aapt resource value: 0x7f080036
-			public const int dicomizeButton = 2131230774;
+			public const int dicomizeButton = 2131296310;
 			
 			// aapt resource value: 0x7f080037
-			public const int idEditText = 2131230775;
+			public const int idEditText = 2131296311;
 			
 			// aapt resource value: 0x7f080038
-			public const int line_one = 2131230776;
+			public const int line_one = 2131296312;
 			
 			// aapt resource value: 0x7f080039
-			public const int line_three = 2131230777;
+			public const int line_three = 2131296313;
 			
 			// aapt resource value: 0x7f08003a
-			public const int line_two = 2131230778;
+			public const int line_two = 2131296314;
 			
 			// aapt resource value: 0x7f08003b
-			public const int patient_list = 2131230779;
+			public const int patient_list = 2131296315;
 			
 			// aapt resource value: 0x7f08003c
-			public const int search_edittext = 2131230780;
+			public const int search_edittext = 2131296316;
 			
 			// aapt resource value: 0x7f08003d
-			public const int settings_pacs_address1 = 2131230781;
+			public const int settings_pacs_address1 = 2131296317;
 			
 			// aapt resource value: 0x7f08003e
-			public const int settings_pacs_address2 = 2131230782;
+			public const int settings_pacs_address2 = 2131296318;
 			
 			// aapt resource value: 0x7f08003f
-			public const int settings_pacs_aet1 = 2131230783;
+			public const int settings_pacs_aet1 = 2131296319;
 			
 			// aapt resource value: 0x7f080040
-			public const int settings_pacs_aet2 = 2131230784;
+			public const int settings_pacs_aet2 = 2131296320;
 			
 			// aapt resource value: 0x7f080041
-			public const int settings_pacs_cancel = 2131230785;
+			public const int settings_pacs_cancel = 2131296321;
 			
 			// aapt resource value: 0x7f080042
-			public const int settings_pacs_port1 = 2131230786;
+			public const int settings_pacs_port1 = 2131296322;
 			
 			// aapt resource value: 0x7f080043
-			public const int settings_pacs_port2 = 2131230787;
+			public const int settings_pacs_port2 = 2131296323;
 			
 			// aapt resource value: 0x7f080044
-			public const int settings_pacs_save = 2131230788;
+			public const int settings_pacs_save = 2131296324;
 			
 			// aapt resource value: 0x7f080045
-			public const int settings_terms_close = 2131230789;
+			public const int settings_terms_close = 2131296325;
 			
 			// aapt resource value: 0x7f080046
-			public const int terms_and_conditions = 2131230790;
+			public const int terms_and_conditions = 2131296326;
 			
 			static Id() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
@@ -363,28 +363,28 @@ namespace FullDicomConverter.Android {
 			public const int splash_activity = 2130903046;
 			
 			// aapt resource value: 0x7f040007
-			public const int CustomPatientLayout = 2130968583;
+			public const int CustomPatientLayout = 2130903047;
 			
 			// aapt resource value: 0x7f040008
-			public const int Dicomize = 2130968584;
+			public const int Dicomize = 2130903048;
 			
 			// aapt resource value: 0x7f040009
-			public const int Main = 2130968585;
+			public const int Main = 2130903049;
 			
 			// aapt resource value: 0x7f04000a
-			public const int NetworkSettingsDialog = 2130968586;
+			public const int NetworkSettingsDialog = 2130903050;
 			
 			// aapt resource value: 0x7f04000b
-			public const int RecentDataListItem = 2130968587;
+			public const int RecentDataListItem = 2130903051;
 			
 			// aapt resource value: 0x7f04000c
-			public const int SelectImagesLayout = 2130968588;
+			public const int SelectImagesLayout = 2130903052;
 			
 			// aapt resource value: 0x7f04000d
-			public const int TermsAndConditionsDialog = 2130968589;
+			public const int TermsAndConditionsDialog = 2130903053;
 			
 			// aapt resource value: 0x7f04000e
-			public const int ThumbLayout = 2130968590;
+			public const int ThumbLayout = 2130903054;
 			
 			static Layout() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
@@ -409,16 +409,16 @@ namespace FullDicomConverter.Android {
 			public const int select_images_activity_actions = 2131230723;
 			
 			// aapt resource value: 0x7f070004
-			public const int CustomPatientMenu = 2131165188;
+			public const int CustomPatientMenu = 2131230724;
 			
 			// aapt resource value: 0x7f070005
-			public const int SelectImagesMenu = 2131165189;
+			public const int SelectImagesMenu = 2131230725;
 			
 			// aapt resource value: 0x7f070006
-			public const int home_actionbar_menu = 2131165190;
+			public const int home_actionbar_menu = 2131230726;
 			
 			// aapt resource value: 0x7f070007
-			public const int main = 2131165191;
+			public const int main = 2131230727;
 			
 			static Menu() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
@@ -627,7 +627,7 @@ namespace FullDicomConverter.Android {
 			public const int small_progress_indicator = 2131165185;
 			
 			// aapt resource value: 0x7f090002
-			public const int SettingsDialog = 2131296258;
+			public const int SettingsDialog = 2131165186;
 			
 			static Style() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
