@@ -40,7 +40,7 @@ namespace FullDicomConverter.Android
 			{
 				var wifiManager = (WifiManager)context.GetSystemService(Context.WifiService);
 				int ipAddr = wifiManager.ConnectionInfo.IpAddress;
-				var address = new IPAddress(ipAddr);
+				var address = new IPAddress((uint)ipAddr);
 				result = address.ToString();
 			}
 			catch

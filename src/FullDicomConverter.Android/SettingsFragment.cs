@@ -361,7 +361,18 @@ namespace FullDicomConverter.Android
 				return defaultValue;
 			}
 
-			return (T) Convert.ChangeType(s, typeof (T));
+			try
+			{
+				return (T) Convert.ChangeType(s, typeof (T));
+			}
+			catch (FormatException)
+			{
+				return defaultValue;
+			}
+			catch (OverflowException)
+			{
+				return defaultValue;
+			}
 
 		}
 	}

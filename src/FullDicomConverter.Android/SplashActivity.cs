@@ -30,7 +30,14 @@ namespace FullDicomConverter.Android
 
 				var tmp = DicomDictionary.Default;
 
-				Configuration.Instance.LoadSettings();
+				try
+				{
+					Configuration.Instance.LoadSettings();
+				}
+				catch (Exception)
+				{
+					// An unreadable settings file leaves the default settings
+				}
 
 				this.RunOnUiThread(() =>
 				{					

@@ -124,6 +124,10 @@ namespace Android.App
         {
         }
 
+        protected virtual void OnSaveInstanceState(Bundle outState)
+        {
+        }
+
         protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data)
         {
         }
@@ -217,11 +221,16 @@ namespace Android.App
             }
         }
 
-        internal void Create()
+        internal void Create(Bundle savedInstanceState)
         {
-            OnCreate(null);
+            OnCreate(savedInstanceState);
             OnResume();
             OnCreateOptionsMenu(OptionsMenu);
+        }
+
+        internal void SaveInstanceState(Bundle outState)
+        {
+            OnSaveInstanceState(outState);
         }
 
         internal void Resume()

@@ -13,6 +13,7 @@ using System.Xml.Linq;
 using Android.App;
 using Android.Content;
 using Android.Graphics;
+using Android.OS;
 using Android.Preferences;
 using Android.Runtime;
 using Android.Views;
@@ -131,11 +132,27 @@ namespace Android
             var activity = (Activity)Activator.CreateInstance(intent.Component);
             activity.ActionBar.Title = Text(intent.Component.GetCustomAttribute<ActivityAttribute>().Label);
             Activities.Add(activity);
-            activity.Create();
+            activity.Create(null);
             if (top != null && top.GetType().GetCustomAttribute<ActivityAttribute>().NoHistory)
             {
                 Activities.Remove(top);
             }
+        }
+
+        /// <summary>Destroys an activity and creates it again in its place, as Android may while another app is open;
+        /// the new one gets the state that the old one saved, and the answer that the old one waits for.</summary>
+        private static void Recreate(Activity activity)
+        {
+            var state = new Bundle();
+            activity.SaveInstanceState(state);
+            var created = (Activity)Activator.CreateInstance(activity.GetType());
+            created.ActionBar.Title = Text(activity.GetType().GetCustomAttribute<ActivityAttribute>().Label);
+            Activities[Activities.IndexOf(activity)] = created;
+            if (_requester == activity)
+            {
+                _requester = created;
+            }
+            created.Create(state);
         }
 
         internal static void Finish(Activity activity)
@@ -238,6 +255,9 @@ namespace Android
                     {
                         preference.PerformClick();
                     }
+                    break;
+                case "recreate":
+                    Recreate(activity);
                     break;
                 case "back":
                     if (activity.ContextMenu != null)

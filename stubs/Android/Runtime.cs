@@ -1,5 +1,6 @@
 // Stand-in for Android: the runtime, OS, network and provider classes that the app uses.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -44,8 +45,32 @@ namespace Android.Runtime
 
 namespace Android.OS
 {
+    /// <summary>The state that an activity saves for the one that Android creates in its place.</summary>
     public class Bundle : Java.Lang.Object
     {
+        private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
+
+        public void PutString(string key, string value)
+        {
+            _values[key] = value;
+        }
+
+        public string GetString(string key)
+        {
+            object value;
+            return _values.TryGetValue(key, out value) ? (string)value : null;
+        }
+
+        public void PutStringArrayList(string key, IList<string> value)
+        {
+            _values[key] = new List<string>(value);
+        }
+
+        public IList<string> GetStringArrayList(string key)
+        {
+            object value;
+            return _values.TryGetValue(key, out value) ? (IList<string>)value : null;
+        }
     }
 
     public static class Environment

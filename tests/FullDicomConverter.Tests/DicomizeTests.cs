@@ -65,6 +65,22 @@ namespace FullDicomConverter.Tests
         }
 
         [Fact]
+        public void AnImageThatCannotBeDecodedIsReportedAsAnError()
+        {
+            using (var phone = new Phone())
+            {
+                var image = Path.Combine(phone.Home, "a.jpg");
+                File.WriteAllText(image, "no image");
+                var screens = phone.Run(new[] { "menu action_settings", "pref pacs1_address 127.0.0.1", "pref pacs1_port " + Servers.FreePort(), "pref pacs1_aet PACS1", "back" }
+                    .Concat(CustomPatientWithImages(image))
+                    .Concat(new[] { "type descriptionEditText Knee", "tap dicomizeButton", "choose PACS 1" }).ToArray());
+
+                Assert.Contains("dialog: Full Dicom Converter: An error occurred creating the dicomized images. Please try again. [OK]\n", screens.Last());
+                Assert.DoesNotContain("alert:", screens.Last());
+            }
+        }
+
+        [Fact]
         public void MissingDescriptionSettingsAndPacsStopTheStore()
         {
             using (var phone = new Phone())

@@ -27,5 +27,20 @@ namespace FullDicomConverter.Tests
                 Assert.StartsWith("== DicomizeActivity: Dicomize | A\n", screens[17]);
             }
         }
+
+        [Fact]
+        public void ImagesAndTheCapturedImageOutliveTheActivityBeingRecreatedWhileTheCameraIsOpen()
+        {
+            using (var phone = new Phone())
+            {
+                var png = TestImage.Write(phone.Home, "a.png", 300, 200);
+                var screens = phone.Run("menu action_custom_patient", "type CustomPatientIdEditText 1", "type CustomPatientNameEditText A", "menu CustomPatientOkButton",
+                    "menu SelectImagesMenuImport", "pick " + png, "menu SelectImagesMenuCapture", "recreate", "pick " + png);
+
+                Assert.Contains("SelectImagesGridView: 1 rows\n", screens[8]);
+                Assert.Contains("SelectImagesGridView: 2 rows\n", screens[9]);
+                Assert.DoesNotContain("error:", screens[9]);
+            }
+        }
     }
 }

@@ -40,6 +40,19 @@ namespace FullDicomConverter.Tests
         }
 
         [Fact]
+        public void APortThatIsNoNumberIsSetToZero()
+        {
+            using (var phone = new Phone())
+            {
+                var screens = phone.Run("menu action_settings", "pref pacs1_port 11112", "pref pacs1_port abc", "pref ris1_port 99999999999");
+
+                Assert.Contains("pref pacs1_port: PACS Port = 0\n", screens[3]);
+                Assert.Contains("pref ris1_port: RIS Port = 0\n", screens[4]);
+                Assert.DoesNotContain("error:", string.Concat(screens));
+            }
+        }
+
+        [Fact]
         public void NetworkAndTermsDialogsShowTheSavedValuesAndTheEula()
         {
             using (var phone = new Phone())

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace FullDicomConverter.Tests
@@ -9,6 +11,18 @@ namespace FullDicomConverter.Tests
         {
             using (var phone = new Phone())
             {
+                Assert.StartsWith("== MainActivity: Full Dicom Converter | PACS 1\n", phone.Run()[0]);
+            }
+        }
+
+        [Fact]
+        public void AnUnreadableSettingsFileStartsWithTheDefaults()
+        {
+            using (var phone = new Phone())
+            {
+                phone.Run("menu action_ris_2");
+                File.WriteAllText(Directory.GetFiles(phone.Home, "*Settings.xml", SearchOption.AllDirectories).Single(), "<Configuration><PatientDataPro");
+
                 Assert.StartsWith("== MainActivity: Full Dicom Converter | PACS 1\n", phone.Run()[0]);
             }
         }

@@ -39,6 +39,24 @@ namespace FullDicomConverter.Android
 
             SetUpActionBar();
             SetUpControls();
+
+            if (savedInstanceState != null)
+            {
+                string file = savedInstanceState.GetString("file");
+                if (file != null)
+                    _file = new File(file);
+                _images = new List<string>(savedInstanceState.GetStringArrayList("images"));
+                OnImagesUpdated();
+            }
+        }
+
+        protected override void OnSaveInstanceState(Bundle outState)
+        {
+            base.OnSaveInstanceState(outState);
+
+            if (_file != null)
+                outState.PutString("file", _file.Path);
+            outState.PutStringArrayList("images", _images);
         }
 
         private void SetUpActionBar()
@@ -192,8 +210,8 @@ namespace FullDicomConverter.Android
             {
                 using (var cursor = this.ContentResolver.Query(uri, new[] { MediaStore.MediaColumns.Data }, null, null, null))
                 {
-                    cursor.MoveToFirst();
-                    path = cursor.GetString(0);
+                    if (cursor != null && cursor.MoveToFirst())
+                        path = cursor.GetString(0);
                 }
             }
             else

@@ -333,6 +333,21 @@ namespace FullDicomConverter.Android
                             break;
                         }
                     }
+                    else
+                    {
+                        error = true;
+                        RunOnUiThread(() =>
+                        {
+                            HideProgressRing();
+                            var dialogBuilder = new AlertDialog.Builder(this);
+                            dialogBuilder.SetTitle(Configuration.AppName);
+                            dialogBuilder.SetMessage("An error occurred creating the dicomized images. Please try again.");
+                            dialogBuilder.SetPositiveButton("OK", (object sender, DialogClickEventArgs args) => {});
+                            dialogBuilder.SetCancelable(true);
+                            dialogBuilder.Show();
+                        });
+                        break;
+                    }
                     instanceNumber++;
                 }
                 RunOnUiThread(() =>
