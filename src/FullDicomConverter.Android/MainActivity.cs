@@ -40,7 +40,7 @@ namespace FullDicomConverter.Android
 
 			SetUpControls ();
 
-			PatientDateProviderChanged ();
+			PatientDataProviderChanged ();
 		}
 
 		protected override void OnResume ()
@@ -66,7 +66,7 @@ namespace FullDicomConverter.Android
 				{
 					Configuration.Instance.PatientDataProvider = PatientDataProvider.Pacs1;
 					Configuration.Instance.SaveSettings ();
-					PatientDateProviderChanged ();
+					PatientDataProviderChanged ();
 					return true;
 				}
 
@@ -74,7 +74,7 @@ namespace FullDicomConverter.Android
 				{
 					Configuration.Instance.PatientDataProvider = PatientDataProvider.Pacs2;
 					Configuration.Instance.SaveSettings ();
-					PatientDateProviderChanged ();
+					PatientDataProviderChanged ();
 					return true;
 				}
 
@@ -82,7 +82,7 @@ namespace FullDicomConverter.Android
 				{
 					Configuration.Instance.PatientDataProvider = PatientDataProvider.Ris1;
 					Configuration.Instance.SaveSettings ();
-					PatientDateProviderChanged ();
+					PatientDataProviderChanged ();
 					return true;
 				}
 
@@ -90,7 +90,7 @@ namespace FullDicomConverter.Android
 				{
 					Configuration.Instance.PatientDataProvider = PatientDataProvider.Ris2;
 					Configuration.Instance.SaveSettings ();
-					PatientDateProviderChanged ();
+					PatientDataProviderChanged ();
 					return true;
 				}
 
@@ -210,7 +210,7 @@ namespace FullDicomConverter.Android
 			}
 		}
 
-        private void PatientDateProviderChanged ()
+        private void PatientDataProviderChanged ()
 		{
 			ActionBar.Subtitle = Configuration.Instance.PatientDataProvider.ToProviderString();
 			_searchEditText.Text = string.Empty;

@@ -40,19 +40,19 @@ namespace FullDicomConverter.Android
 
 		public override View GetView(int position, View convertView, ViewGroup parent)
 		{
-			var dataItem = convertView ?? _activity.LayoutInflater.Inflate(Resource.Layout.RecentDataListItem, parent, false);
+			var view = convertView ?? _activity.LayoutInflater.Inflate(Resource.Layout.RecentDataListItem, parent, false);
 			var item = _items[position];
 
-			var lineOneText = dataItem.FindViewById<TextView>(Resource.Id.line_one);
+			var lineOneText = view.FindViewById<TextView>(Resource.Id.line_one);
 			lineOneText.Text = item.LineOne;
 
-			var lineTwoText = dataItem.FindViewById<TextView>(Resource.Id.line_two);
+			var lineTwoText = view.FindViewById<TextView>(Resource.Id.line_two);
 			lineTwoText.Text = item.LineTwo;
 
-			var lineThree = dataItem.FindViewById<TextView>(Resource.Id.line_three);
+			var lineThree = view.FindViewById<TextView>(Resource.Id.line_three);
 			lineThree.Text = item.LineThree;
 
-			return dataItem;
+			return view;
 		}
 
 		#endregion

@@ -405,9 +405,9 @@ namespace FullDicomConverter.Android
             int inSampleSize = 1;
             if (height > reqHeight || width > reqWidth)
             {
-                int halfHeight = (int)Math.Round((float)height / (float)reqHeight);
-                int halfWidth = (int)Math.Round((float)width / (float)reqWidth);
-                inSampleSize = halfHeight < halfWidth ? halfHeight : halfWidth;
+                int heightRatio = (int)Math.Round((float)height / (float)reqHeight);
+                int widthRatio = (int)Math.Round((float)width / (float)reqWidth);
+                inSampleSize = heightRatio < widthRatio ? heightRatio : widthRatio;
             }
             options.InSampleSize = inSampleSize;
             options.InJustDecodeBounds = false;
