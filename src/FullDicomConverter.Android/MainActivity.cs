@@ -338,7 +338,7 @@ namespace FullDicomConverter.Android
 
 			ShowProgressRing ("Querying PACS...");
 
-			var task = Task.Factory.StartNew (() => {
+			Task.Factory.StartNew (() => {
                 try {
                     var client = new Dicom.Network.DicomClient();
                     client.AddRequest(cfind);
@@ -468,7 +468,7 @@ namespace FullDicomConverter.Android
 
 			ShowProgressRing ("Querying RIS...");
 
-			var task = Task.Factory.StartNew (() => {
+			Task.Factory.StartNew (() => {
 				try {
 					var client = new DicomClient ();
 					client.AddRequest (cfind);

@@ -134,8 +134,7 @@ namespace FullDicomConverter.Android
 
         public override bool OnCreateOptionsMenu(IMenu menu)
         {
-            MenuInflater inflater = MenuInflater;
-            inflater.Inflate(Resource.Menu.CustomPatientMenu, menu);
+            MenuInflater.Inflate(Resource.Menu.CustomPatientMenu, menu);
             return true;
         }
 

@@ -69,8 +69,8 @@ namespace FullDicomConverter.Android
 
             if (height > reqHeight || width > reqWidth)
             {
-                int heightRatio = (int)Math.Round((float)height / (float)reqHeight);
-                int widthRatio = (int)Math.Round((float)width / (float)reqWidth);
+                int heightRatio = (int)Math.Round((float)height / reqHeight);
+                int widthRatio = (int)Math.Round((float)width / reqWidth);
                 inSampleSize = heightRatio < widthRatio ? heightRatio : widthRatio;
             }
 
@@ -78,8 +78,7 @@ namespace FullDicomConverter.Android
             options.InJustDecodeBounds = false;
             options.InPreferredConfig = Bitmap.Config.Argb8888;
 
-            Bitmap resizedBitmap = BitmapFactory.DecodeFile(fileName, options);
-            return resizedBitmap;
+            return BitmapFactory.DecodeFile(fileName, options);
         }
     }
 }

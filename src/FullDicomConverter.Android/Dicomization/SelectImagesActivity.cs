@@ -101,8 +101,7 @@ namespace FullDicomConverter.Android
 
         public override bool OnCreateOptionsMenu(IMenu menu)
         {
-            MenuInflater inflater = MenuInflater;
-            inflater.Inflate(Resource.Menu.SelectImagesMenu, menu);
+            MenuInflater.Inflate(Resource.Menu.SelectImagesMenu, menu);
             return true;
         }
 
@@ -224,8 +223,7 @@ namespace FullDicomConverter.Android
 
         private void OnImagesUpdated()
         {
-            GridViewAdapter adapter = new GridViewAdapter(this, _images);
-            _imagesGridView.Adapter = adapter;
+            _imagesGridView.Adapter = new GridViewAdapter(this, _images);
         }
 
         private void OnSelectImagesOk()

@@ -101,8 +101,7 @@ namespace FullDicomConverter.Android
        
         public override bool OnCreateOptionsMenu(IMenu menu)
         {
-            var inflater = this.MenuInflater;
-            inflater.Inflate(Resource.Menu.home_actionbar_menu, menu);
+            MenuInflater.Inflate(Resource.Menu.home_actionbar_menu, menu);
             return true;
         }
 
@@ -405,15 +404,14 @@ namespace FullDicomConverter.Android
             int inSampleSize = 1;
             if (height > reqHeight || width > reqWidth)
             {
-                int heightRatio = (int)Math.Round((float)height / (float)reqHeight);
-                int widthRatio = (int)Math.Round((float)width / (float)reqWidth);
+                int heightRatio = (int)Math.Round((float)height / reqHeight);
+                int widthRatio = (int)Math.Round((float)width / reqWidth);
                 inSampleSize = heightRatio < widthRatio ? heightRatio : widthRatio;
             }
             options.InSampleSize = inSampleSize;
             options.InJustDecodeBounds = false;
             options.InPreferredConfig = Bitmap.Config.Argb8888;
-            Bitmap downsizedBitmap = BitmapFactory.DecodeFile(fileName, options);
-            return downsizedBitmap;
+            return BitmapFactory.DecodeFile(fileName, options);
         }
     }
 }

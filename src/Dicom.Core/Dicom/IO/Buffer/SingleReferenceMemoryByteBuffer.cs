@@ -1,7 +1,5 @@
 using System;
 
-using API = System.IO;
-
 namespace Dicom.IO.Buffer
 {
     /// <summary>
